@@ -37,9 +37,8 @@ namespace SolmeLin
                 Creatures.Add(entry);
                 Touch();
             }
-            // The raw area is compared before cleaning, so an area that cleaning changes or cuts
-            // marks the book dirty on every call.
-            if (!string.IsNullOrEmpty(area) && entry.LastArea != area) { entry.LastArea = Clean(area, 120); Touch(); }
+            // The cleaned area is compared, so a repeat sighting in the same area changes nothing.
+            if (!string.IsNullOrEmpty(area) && entry.LastArea != (area = Clean(area, 120))) { entry.LastArea = area; Touch(); }
             return entry;
         }
 

@@ -140,9 +140,10 @@ namespace SolmeLin
                 Creatures.Add(entry);
                 Touch();
             }
-            // A null or empty area leaves LastArea unchanged.
-            if (!string.IsNullOrEmpty(area) && entry.LastArea != area) {
-                entry.LastArea = Clean(area, 120);
+            // A null or empty area leaves LastArea unchanged. The cleaned area is compared, so a
+            // repeat sighting in the same area changes nothing.
+            if (!string.IsNullOrEmpty(area) && entry.LastArea != (area = Clean(area, 120))) {
+                entry.LastArea = area;
                 Touch();
             }
             return entry;

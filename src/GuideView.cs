@@ -59,8 +59,8 @@ namespace SolmeLin
             Label(page, "Bestiary", .025f, .848f, .240f, .928f, 36, Gold);
             count = Label(page, "Your discoveries", .026f, .800f, .237f, .850f, 14, Gold);
             BuildSearch();
-            Button(page, "All", .024f, .665f, .124f, .712f, delegate { defeatedOnly = false; RefreshList(); });
-            Button(page, "Defeated", .132f, .665f, .238f, .712f, delegate { defeatedOnly = true; RefreshList(); });
+            Button(page, "All", .024f, .665f, .124f, .712f, delegate { defeatedOnly = false; RefreshFiltered(); });
+            Button(page, "Defeated", .132f, .665f, .238f, .712f, delegate { defeatedOnly = true; RefreshFiltered(); });
             list = Scroll(page, "Creature index", .015f, .105f, .245f, .650f, 5);
             backButton = Button(page, "BACK TO JOURNAL", .025f, .025f, .236f, .079f, Close);
             title = Label(page, "Every encounter tells a story", .287f, .858f, .957f, .950f, 36, Gold);
@@ -96,7 +96,7 @@ namespace SolmeLin
             Text content = Label(box, "", .04f, .04f, .96f, .96f, 16, Cream);
             Text placeholder = Label(box, "Search discoveries...", .04f, .04f, .96f, .96f, 14, Gold);
             search.textComponent = content; search.placeholder = placeholder; search.characterLimit = 80;
-            search.onValueChanged.AddListener(delegate { RefreshList(); });
+            search.onValueChanged.AddListener(delegate { RefreshFiltered(); });
         }
 
         private void LateUpdate()
@@ -197,6 +197,10 @@ namespace SolmeLin
             if (viewer != null) viewer.Dispose();
             if (model) model.texture = null;
         }
+        /// <summary>
+        /// A search or filter can move the selection to another row, and the details follow it.
+        /// </summary>
+        private void RefreshFiltered() { string shown = selected; RefreshList(); if (selected != shown) RefreshDetails(true); }
         private void RefreshList()
         {
             if (book == null || !list) return;
@@ -206,11 +210,17 @@ namespace SolmeLin
             count.text = all.Count + (all.Count == 1 ? " enemy discovered" : " enemies discovered");
             string query = search ? search.text.Trim() : "";
             int defeated = all.Count(delegate(CreatureEntry e) { return e.Kills > 0; });
-            // The rows are reused only when the entry count, the set of keys, the search text and
-            // the filter all match the last build. With the defeated filter on, the defeated count
-            // must also match, because a first kill can add a row without changing the total
-            // count.
-            if (listCount == all.Count && all.All(delegate(CreatureEntry e) { return rowButtons.ContainsKey(e.Key); }) && listQuery == query && listFilter == defeatedOnly
+            Func<CreatureEntry, bool> visible = delegate(CreatureEntry e)
+            {
+                // Search is a case-insensitive substring match on the name. An empty or
+                // whitespace-only query matches everything.
+                return (!defeatedOnly || e.Kills > 0) && (query.Length == 0 || e.Name.IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0);
+            };
+            // The rows are reused only when the entry count, the set of shown keys, the search
+            // text and the filter all match the last build. With the defeated filter on, the
+            // defeated count must also match, because a first kill can add a row without changing
+            // the total count.
+            if (listCount == all.Count && all.All(delegate(CreatureEntry e) { return rowButtons.ContainsKey(e.Key) == visible(e); }) && listQuery == query && listFilter == defeatedOnly
                 && (!defeatedOnly || listDefeatedCount == defeated))
             {
                 // On the reuse path only the highlight and the kill caption are updated. This
@@ -231,12 +241,7 @@ namespace SolmeLin
             // rowButtons holding exactly the keys that were built.
             foreach (GameObject row in rows) Destroy(row); rows.Clear(); rowButtons.Clear(); rowCounts.Clear();
             listCount = all.Count; listQuery = query; listFilter = defeatedOnly; listDefeatedCount = defeated;
-            IEnumerable<CreatureEntry> filtered = all.Where(delegate(CreatureEntry e)
-            {
-                // Search is a case-insensitive substring match on the name. An empty or
-                // whitespace-only query matches everything.
-                return (!defeatedOnly || e.Kills > 0) && (query.Length == 0 || e.Name.IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0);
-            });
+            IEnumerable<CreatureEntry> filtered = all.Where(visible);
             List<CreatureEntry> creatures = filtered.OrderBy(delegate(CreatureEntry e) { return e.Name; }, StringComparer.OrdinalIgnoreCase).ToList();
             // If the selected creature has been filtered out or removed, the first visible entry
             // by name is selected instead. An empty result leaves selected as "".

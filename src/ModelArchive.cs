@@ -460,6 +460,15 @@ namespace SolmeLin
                             Color = material.HasProperty("_Color") ? material.GetColor("_Color") : Color.white,
                             Emission = material.HasProperty("_EmissionColor") ? material.GetColor("_EmissionColor") : Color.black
                         };
+                        // A mirroring transform also turns the faces inside out, so their winding
+                        // is reversed to keep the front faces outward.
+                        if (local.determinant < 0f)
+                            for (int corner = 0; corner + 2 < part.Triangles.Length; corner += 3)
+                            {
+                                int swap = part.Triangles[corner + 1];
+                                part.Triangles[corner + 1] = part.Triangles[corner + 2];
+                                part.Triangles[corner + 2] = swap;
+                            }
                         if (!surfaces.TryGetValue(material, out MaterialSnapshot surface))
                         {
                             surface = CaptureSurface(material, textures, ref usedTextureBytes);

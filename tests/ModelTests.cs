@@ -49,6 +49,7 @@ namespace Tests
         {
             Character wolf = Creature("Wolf", 0f, 50f);
             MeshRenderer body = wolf.GetComponentInChildren<MeshRenderer>();
+            body.transform.localScale = new Vector3(-1f, 1f, 1f);
             Renderer Extra<T>(string name) where T : Renderer
             {
                 GameObject part = new GameObject(name, typeof(MeshFilter), typeof(T));
@@ -64,7 +65,11 @@ namespace Tests
             wolf.gameObject.AddComponent<LODGroup>().SetLODs(new[] { new LOD(0.5f, new Renderer[] { body }), new LOD(0.1f, new[] { body, far }) });
             Assert.True(ModelArchive.Capture(wolf, "wolf", Models));
             GameObject root = ModelArchive.Load(Models, "wolf", new List<Object>());
-            Assert.Single(root.GetComponentsInChildren<MeshRenderer>(true), r => r.name == "Visual part");
+            Mesh mesh = Assert.Single(root.GetComponentsInChildren<MeshRenderer>(true), r => r.name == "Visual part").GetComponent<MeshFilter>().sharedMesh;
+            Vector3[] vertices = mesh.vertices, normals = mesh.normals;
+            int[] triangles = mesh.triangles;
+            for (int i = 0; i < triangles.Length; i += 3)
+                Assert.True(Vector3.Dot(Vector3.Cross(vertices[triangles[i + 1]] - vertices[triangles[i]], vertices[triangles[i + 2]] - vertices[triangles[i]]), normals[triangles[i]]) > 0f);
         }
 
         [Fact]

@@ -85,14 +85,13 @@ namespace Tests
             Assert.Equal("Ant", Title);
             Search("WO");
             Assert.Equal(new[] { "Wolf" }, Rows);
-            Book.Touch();
-            Run(1f);
             Assert.Equal("Wolf", Title);
             Search("zebra");
             Assert.Equal(new[] { "No matching discoveries." }, Texts("Creature index"));
             Search("");
             Click("Defeated");
             Assert.Equal(new[] { "bat" }, Rows);
+            Assert.Equal("bat", Title);
             Click("All");
             Assert.Equal(3, Rows.Length);
         }
