@@ -90,14 +90,14 @@ namespace SolmeLin
         internal static string Uid(Character c) { return c ? (string)c.UID : ""; }
         internal static string Key(Character c)
         {
-            // The m_name value goes into nameKey and m_nameLocKey into name; the display name is
-            // used only when both are empty.
-            string nameKey = Convert.ToString(StableName.GetValue(c));
-            string name = Convert.ToString(NameKey.GetValue(c));
-            if (string.IsNullOrEmpty(nameKey) && string.IsNullOrEmpty(name)) nameKey = c.Name;
+            // The display name stands in for the stable name only when both m_name and
+            // m_nameLocKey are empty.
+            string stableName = Convert.ToString(StableName.GetValue(c));
+            string localizationKey = Convert.ToString(NameKey.GetValue(c));
+            if (string.IsNullOrEmpty(stableName) && string.IsNullOrEmpty(localizationKey)) stableName = c.Name;
             string visual = c.CharacterVisualsPrefab ? c.CharacterVisualsPrefab.name : "";
-            return CreatureIdentity.StableKey(c.PathToPrefab, name, nameKey, visual,
-                GuideBook.Identity(c.PathToPrefab, name + "|" + nameKey, visual));
+            return CreatureIdentity.StableKey(c.PathToPrefab, localizationKey, stableName, visual,
+                GuideBook.Identity(c.PathToPrefab, localizationKey + "|" + stableName, visual));
         }
         /// <summary>
         /// Splits camel case and underscores in the scene name into words, capped at 120
@@ -221,12 +221,12 @@ namespace SolmeLin
                 if (!player.Alive) continue;
                 foreach (Character enemy in all)
                 {
-                    bool confirmedAlignment;
+                    bool isEnemy;
                     if (!Creature(enemy) || !enemy.IsLateInitDone || !enemy.gameObject.activeInHierarchy
-                        || !EnemyFilter.TryClassify(player, enemy, out confirmedAlignment)) continue;
+                        || !EnemyFilter.TryClassify(player, enemy, out isEnemy)) continue;
                     // Creatures classified as non-enemies are hidden from the book, not
                     // discovered.
-                    if (!confirmedAlignment) { Book(player).HideNonEnemy(Key(enemy)); continue; }
+                    if (!isEnemy) { Book(player).HideNonEnemy(Key(enemy)); continue; }
                     if (!enemy.IsAI || !enemy.Stats || !enemy.Alive) continue;
                     Vector3 delta = enemy.CenterPosition - player.CenterPosition;
                     // Squared lengths are compared, so a range of 32 becomes 1024.
