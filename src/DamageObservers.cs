@@ -60,19 +60,19 @@ namespace SolmeLin
             {
             // Direct vitality hits of zero or less are ignored.
             if (!Plugin.Ready || __1 <= 0f) return;
-            // Exactly one side must be a local player and the other a creature; otherwise guide is
+            // Exactly one side must be a local player and the other a creature; otherwise player is
             // null.
-            Character guide = Plugin.Local(__0) && Plugin.Creature(__instance) ? __0 :
+            Character player = Plugin.Local(__0) && Plugin.Creature(__instance) ? __0 :
                 Plugin.Local(__instance) && Plugin.Creature(__0) ? __instance : null;
-            if (!guide) return;
-            Character creature = guide == __instance ? __0 : __instance;
-            if (!EnemyFilter.IsEnemy(guide, creature)) return;
-            Plugin.Instance.Discover(guide, creature);
-            Plugin.Instance.RegisterCombat(guide, creature);
+            if (!player) return;
+            Character creature = player == __instance ? __0 : __instance;
+            if (!EnemyFilter.IsEnemy(player, creature)) return;
+            Plugin.Instance.Discover(player, creature);
+            Plugin.Instance.RegisterCombat(player, creature);
             // Only remembered as the last enemy when the player is the one hit, which
             // DeathObserver uses to attribute deaths.
-            if (guide == __instance)
-                Plugin.Instance.LastEnemies[Plugin.Uid(guide)] = new Plugin.Opponent { Actor = creature, Time = Time.unscaledTime };
+            if (player == __instance)
+                Plugin.Instance.LastEnemies[Plugin.Uid(player)] = new Plugin.Opponent { Actor = creature, Time = Time.unscaledTime };
             }
             catch (Exception error) { if (Plugin.Instance) Plugin.Instance.Report(error); }
         }
@@ -114,16 +114,16 @@ namespace SolmeLin
             // Health and alive state are captured before the hit so the postfix can compute damage
             // after mitigation.
             __state = new State { Health = __instance.Health, Alive = __instance.Alive };
-            Character guide = Plugin.Local(__7) && Plugin.Creature(__instance) ? __7 :
+            Character player = Plugin.Local(__7) && Plugin.Creature(__instance) ? __7 :
                 Plugin.Local(__instance) && Plugin.Creature(__7) ? __instance : null;
             // A hit on a target that is already dead is not recorded.
-            if (!guide || !__state.Alive) return;
-            Character creature = guide == __instance ? __7 : __instance;
-            if (!EnemyFilter.IsEnemy(guide, creature)) return;
-            Plugin.Instance.Discover(guide, creature);
-            Plugin.Instance.RegisterCombat(guide, creature);
-            if (guide == __instance)
-                Plugin.Instance.LastEnemies[Plugin.Uid(guide)] = new Plugin.Opponent { Actor = creature, Time = Time.unscaledTime };
+            if (!player || !__state.Alive) return;
+            Character creature = player == __instance ? __7 : __instance;
+            if (!EnemyFilter.IsEnemy(player, creature)) return;
+            Plugin.Instance.Discover(player, creature);
+            Plugin.Instance.RegisterCombat(player, creature);
+            if (player == __instance)
+                Plugin.Instance.LastEnemies[Plugin.Uid(player)] = new Plugin.Opponent { Actor = creature, Time = Time.unscaledTime };
             }
             catch (Exception error) { if (Plugin.Instance) Plugin.Instance.Report(error); }
         }
@@ -135,18 +135,18 @@ namespace SolmeLin
             // A null state means the prefix did not run fully, and a dead target is skipped, so
             // both must be checked here.
             if (__state == null || !__state.Alive) return;
-            Character guide = Plugin.Local(__7) && Plugin.Creature(__instance) ? __7 :
+            Character player = Plugin.Local(__7) && Plugin.Creature(__instance) ? __7 :
                 Plugin.Local(__instance) && Plugin.Creature(__7) ? __instance : null;
-            Character creature = guide == __instance ? __7 : __instance;
-            if (!guide || !creature) return;
+            Character creature = player == __instance ? __7 : __instance;
+            if (!player || !creature) return;
             Plugin plugin = Plugin.Instance;
-            CreatureEntry entry = plugin.Discover(guide, creature);
+            CreatureEntry entry = plugin.Discover(player, creature);
             if (entry == null) return;
-            bool outgoing = guide == __7;
+            bool outgoing = player == __7;
             // Clamped at zero so a heal during the hit never counts as negative damage.
             float damageDone = Mathf.Max(0f, __state.Health - __instance.Health);
             string source = HitSourceContext.Description(__0, __2);
-            GuideBook book = plugin.Book(guide);
+            GuideBook book = plugin.Book(player);
             book.Hit(entry, damageDone, outgoing, source);
             if (outgoing && creature.Stats)
             {
@@ -161,10 +161,10 @@ namespace SolmeLin
                     book.Resistance(entry, raw, DamageType.GetTypeName((DamageType.Types)raw),
                         creature.Stats.GetDamageResistance((DamageType.Types)raw) * 100f);
             }
-            plugin.RegisterCombat(guide, creature);
+            plugin.RegisterCombat(player, creature);
             // A hit that did no damage never makes the creature the player's last enemy.
             if (!outgoing && damageDone > 0f)
-                plugin.LastEnemies[Plugin.Uid(guide)] = new Plugin.Opponent { Actor = creature, Time = Time.unscaledTime };
+                plugin.LastEnemies[Plugin.Uid(player)] = new Plugin.Opponent { Actor = creature, Time = Time.unscaledTime };
             }
             catch (Exception error) { if (Plugin.Instance) Plugin.Instance.Report(error); }
         }
@@ -209,14 +209,14 @@ namespace SolmeLin
                 if (!plugin.Participants.TryGetValue(__instance, out participants)) return;
                 // Iterates over a copy, since Discover or Book may change the character collection
                 // during the loop.
-                foreach (Character guide in new List<Character>(CharacterManager.Instance.Characters.Values))
+                foreach (Character player in new List<Character>(CharacterManager.Instance.Characters.Values))
                 {
-                    if (!Plugin.Local(guide)) continue;
+                    if (!Plugin.Local(player)) continue;
                     float damaged;
-                    if (!participants.TryGetValue(Plugin.Uid(guide), out damaged) ||
+                    if (!participants.TryGetValue(Plugin.Uid(player), out damaged) ||
                         Time.unscaledTime - damaged > 120f) continue;
-                    CreatureEntry entry = plugin.Discover(guide, __instance);
-                    if (entry != null) plugin.Book(guide).CountDeath(entry, eventId, false);
+                    CreatureEntry entry = plugin.Discover(player, __instance);
+                    if (entry != null) plugin.Book(player).CountDeath(entry, eventId, false);
                 }
                 // Removed once the kills are counted, so a later death cannot count them again.
                 plugin.Participants.Remove(__instance);
@@ -254,15 +254,15 @@ namespace SolmeLin
             {
             // Skills and containers are not treated as loot.
             if (!Plugin.Ready || !__0 || __0 is Skill || __0 is ItemContainer) return;
-            Character guide = Plugin.InventoryOwner.GetValue(__instance) as Character;
-            if (!Plugin.Local(guide)) return;
+            Character player = Plugin.InventoryOwner.GetValue(__instance) as Character;
+            if (!Plugin.Local(player)) return;
             Character corpse = __0.OwnerCharacter;
             // An item in a corpse's container may have no owner character set, so the container's
             // parent character is tried as well.
             if (!Plugin.Creature(corpse) && __0.ParentContainer)
                 corpse = __0.ParentContainer.GetComponentInParent<Character>();
             if (!Plugin.Creature(corpse) || corpse.Alive) return;
-            Plugin.Instance.WatchLoot(guide, corpse, __0);
+            Plugin.Instance.WatchLoot(player, corpse, __0);
             }
             catch (Exception error) { if (Plugin.Instance) Plugin.Instance.Report(error); }
         }
