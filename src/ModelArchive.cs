@@ -356,9 +356,6 @@ namespace SolmeLin
             // The actor can be destroyed while capture is spread over several frames, so it is
             // checked again before any files are written.
             if (!actor || parts.Count == 0) { completed(false); yield break; }
-            List<Part> captured = parts;
-            string capturedKey = key;
-            string capturedFolder = folder;
             WorkResult work = new WorkResult();
             // Only file encoding and writing run on the pool thread. Every Unity object access has
             // already happened in Collect on the main thread.
@@ -366,7 +363,7 @@ namespace SolmeLin
             {
                 try
                 {
-                    WriteParts(capturedKey, capturedFolder, captured);
+                    WriteParts(key, folder, parts);
                 }
                 catch (Exception error) { work.Error = error; }
                 finally { work.Done = true; }
@@ -390,7 +387,7 @@ namespace SolmeLin
 
         private static IEnumerator Collect(Character actor, string folder, List<Part> parts)
         {
-            Dictionary<UnityEngine.Texture, TextureCopy> textures = new Dictionary<Texture, TextureCopy>();
+            Dictionary<Texture, TextureCopy> textures = new Dictionary<Texture, TextureCopy>();
             Dictionary<Material, MaterialSnapshot> surfaces = new Dictionary<Material, MaterialSnapshot>();
             int usedTextureBytes = 0;
             int totalVertices = 0;
