@@ -112,7 +112,7 @@ namespace SolmeLin
         private static int AddCount(int first, int second)
         {
             // Adding as long avoids int wraparound before the cap is applied.
-            return (int)Math.Min((long)first + (long)second, int.MaxValue);
+            return (int)Math.Min((long)first + second, int.MaxValue);
         }
 
         // Transient save state; not written to disk.
