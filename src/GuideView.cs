@@ -355,9 +355,9 @@ namespace SolmeLin
             scroll.viewport = view; scroll.content = content;
             RectTransform barRect = Rect("Scroll track", frame, .993f, 0, 1, 1); barRect.gameObject.AddComponent<Image>().color = new Color(.50f, .40f, .22f, .17f);
             Scrollbar bar = barRect.gameObject.AddComponent<Scrollbar>(); bar.direction = Scrollbar.Direction.BottomToTop;
-            RectTransform handle = Rect("Handle", barRect, 0, 0, 1, 1); Image color = handle.gameObject.AddComponent<Image>();
-            color.color = Gold;
-            bar.handleRect = handle; bar.targetGraphic = color; scroll.verticalScrollbar = bar; scroll.verticalScrollbarVisibility = ScrollRect.ScrollbarVisibility.AutoHide;
+            RectTransform handle = Rect("Handle", barRect, 0, 0, 1, 1); Image handleImage = handle.gameObject.AddComponent<Image>();
+            handleImage.color = Gold;
+            bar.handleRect = handle; bar.targetGraphic = handleImage; scroll.verticalScrollbar = bar; scroll.verticalScrollbarVisibility = ScrollRect.ScrollbarVisibility.AutoHide;
             return content;
         }
         internal static RectTransform Rect(string name, Transform parent, float x0, float y0, float x1, float y1)
