@@ -17,13 +17,13 @@ namespace SolmeLin
             enemy = false;
             if (!Plugin.Local(player) || !Plugin.Creature(actor)) return false;
             if (actor.Faction == Character.Factions.NONE || actor.Faction == Character.Factions.Animal || actor.Faction == player.Faction || actor.QuestNonTargetable) return true;
-            TargetingSystem actorTargeting = player.TargetingSystem, characterTargeting = actor.TargetingSystem;
-            if (!actorTargeting || actorTargeting.TargetableFactions == null) return false;
+            TargetingSystem playerTargeting = player.TargetingSystem, targeting = actor.TargetingSystem;
+            if (!playerTargeting || playerTargeting.TargetableFactions == null) return false;
             // Each early true settles the actor as not an enemy; enemy stays false.
-            if (!actorTargeting.IsTargetable(actor)) return true;
+            if (!playerTargeting.IsTargetable(actor)) return true;
             // An actor that cannot target the player's faction is not hostile. A player actor with
             // an empty faction list is not taken as peaceful.
-            if (characterTargeting && characterTargeting.TargetableFactions != null && (actor.IsAI || characterTargeting.TargetableFactions.Length != 0) && !characterTargeting.IsTargetable(player.Faction)) return true;
+            if (targeting && targeting.TargetableFactions != null && (actor.IsAI || targeting.TargetableFactions.Length != 0) && !targeting.IsTargetable(player.Faction)) return true;
             if (!actor.IsAI)
             {
                 // A non-AI actor with active dialogue is treated as friendly. Inactive children
